@@ -479,12 +479,12 @@ namespace PrileVel.Devices
 
     public static async Task<string[]> DiscoverHIDPathes()
       {
-      return await GenericDevice.DiscoverHIDPathes(VID_PID, DeviceIdPrefix, new ProtocolCRC());
+      return await GenericDevice.DiscoverHIDPathes(VID_PID, DeviceIdPrefix, new ProtocolCS());
       }
 
     public static async Task<SerialHub> Connect(Transport t)
       {
-      SerialHub device = new SerialHub(new ProtocolCRC(), t);
+      SerialHub device = new SerialHub(new ProtocolCS(), t);
       await GenericDevice.AssertId(device, DeviceIdPrefix);
       return device;
       }

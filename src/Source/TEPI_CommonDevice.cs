@@ -304,12 +304,12 @@ namespace PrileVel.Devices
 
         public static async Task<string[]> DiscoverHIDPathes()
         {
-            return await DiscoverHIDPathes(VID_PID, DeviceIdPrefix, new ProtocolCRC());
+            return await DiscoverHIDPathes(VID_PID, DeviceIdPrefix, new ProtocolCS());
         }
 
         public static async Task<TEPI> Connect(Transport t)
         {
-            var device = new TEPI(new ProtocolCRC(), t);
+            var device = new TEPI(new ProtocolCS(), t);
             await AssertId(device, DeviceIdPrefix);
             return device;
         }

@@ -110,16 +110,16 @@ namespace Megatester.StrokeTest {
       var r = SettingsStore.Load(SettingsFileName).Root;
       if (r.Name != "StrokeSettings") return;
       SettingsStore.TryGetAttribute(r, "MeterPort", v => MeterPort = v);
-      SettingsStore.TryGetAttribute(r, "FromVoltage", v => FromVoltage = v);
-      SettingsStore.TryGetAttribute(r, "ToVoltage", v => ToVoltage = v);
-      SettingsStore.TryGetAttribute(r, "VoltageStep", v => VoltageStep = v);
-      SettingsStore.TryGetAttribute(r, "StepTime", v => StepTime = v);
-      SettingsStore.TryGetAttribute(r, "ViewFromVoltage", v => ViewFromVoltage = v);
-      SettingsStore.TryGetAttribute(r, "ViewToVoltage", v => ViewToVoltage = v);
+      SettingsStore.TryGetAttribute(r, "FromVoltage", (double v) => FromVoltage = v);
+      SettingsStore.TryGetAttribute(r, "ToVoltage", (double v) => ToVoltage = v);
+      SettingsStore.TryGetAttribute(r, "VoltageStep", (double v) => VoltageStep = v);
+      SettingsStore.TryGetAttribute(r, "StepTime", (double v) => StepTime = v);
+      SettingsStore.TryGetAttribute(r, "ViewFromVoltage", (double v) => ViewFromVoltage = v);
+      SettingsStore.TryGetAttribute(r, "ViewToVoltage", (double v) => ViewToVoltage = v);
       SettingsStore.TryGetAttribute(r, "MeterDevice", v => MeterDevice = v);
       SettingsStore.TryGetAttribute(r, "MeterPort", v => MeterPort = v);
-      SettingsStore.TryGetAttribute(r, "ViewFromElongation", v => ViewFromElongation = v);
-      SettingsStore.TryGetAttribute(r, "ViewToElongation", v => ViewToElongation = v);
+      SettingsStore.TryGetAttribute(r, "ViewFromElongation", (double v) => ViewFromElongation = v);
+      SettingsStore.TryGetAttribute(r, "ViewToElongation", (double v) => ViewToElongation = v);
     }
   }
 }

@@ -548,17 +548,17 @@ namespace Megatester
 		private IntPtr HIDDeviceChangeHandler(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
 		{
 			handled = false;
-			if (msg == WM_DEVICECHANGE)
+			if (msg == (int)WinAPI.WM.DEVICECHANGE)
 			{
 				Logger.Write("GUI", Logger.LogLevel.Debug, "WM_DEVICECHANGE");
 				switch ((int)wparam)
 				{
-				case DBT_DEVICEARRIVAL:
+				case (int)DBT.DEVICEARRIVAL:
 					Logger.Write("GUI", Logger.LogLevel.Debug, "DBT_DEVICEARRIVAL");
 					if (Device == null)
 					{
 						DevBroadcastHdr hdr = (DevBroadcastHdr)Marshal.PtrToStructure(lparam, typeof(DevBroadcastHdr));
-						if (hdr.DeviceType == DBT_DEVTYP_DEVICEINTERFACE)
+						if (hdr.DeviceType == (int)DBT_DEVTYP.DEVICEINTERFACE)
 						{
 							DevBroadcastDeviceInterface intf = (DevBroadcastDeviceInterface)Marshal.PtrToStructure(lparam, typeof(DevBroadcastDeviceInterface));
 							if (intf.Name.IndexOf("VID_0483&PID_4f53", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -570,12 +570,12 @@ namespace Megatester
 					}
 					break;
 
-				case DBT_DEVICEREMOVECOMPLETE:
+				case (int)DBT.DEVICEREMOVECOMPLETE:
 					Logger.Write("GUI", Logger.LogLevel.Debug, "DBT_DEVICEREMOVECOMPLETE");
 					if (Device != null)
 					{
 						DevBroadcastHdr hdr = (DevBroadcastHdr)Marshal.PtrToStructure(lparam, typeof(DevBroadcastHdr));
-						if (hdr.DeviceType == DBT_DEVTYP_DEVICEINTERFACE)
+						if (hdr.DeviceType == (int)DBT_DEVTYP.DEVICEINTERFACE)
 						{
 							DevBroadcastDeviceInterface intf = (DevBroadcastDeviceInterface)Marshal.PtrToStructure(lparam, typeof(DevBroadcastDeviceInterface));
 							if (intf.Name == HIDDeviceName)
@@ -598,7 +598,7 @@ namespace Megatester
 			if (Device != null)
 				throw new Exception("Device already connected");
 
-			ProtocolCRC protocol = new ProtocolCRC();
+			ProtocolCS protocol = new ProtocolCS();
 
 			if (CommandLine.Arguments.ContainsKey("SerialHub.Hostname"))
 			{

@@ -92,7 +92,7 @@ namespace PrileVel.PInvoke {
                         } else {
                             throw new WinAPI.Exception("Failed to get interface detail.");
                         }
-                    } else if (Marshal.GetLastWin32Error() == WinAPI.Errors.ERROR_NO_MORE_ITEMS) {
+                    } else if (Marshal.GetLastWin32Error() == Kernel32API.ERROR_NO_MORE_ITEMS) {
                         break;
                     } else {
                         throw new WinAPI.Exception("Failed enumerating interfaces.");

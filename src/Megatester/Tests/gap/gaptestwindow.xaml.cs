@@ -332,7 +332,7 @@ namespace Megatester.GapTest
 		private void StartButton_Click(object sender, RoutedEventArgs e)
 		{
 			Device.AutoSend = true;
-			Device.Function = TEPI.FunctionType.GapMeasure;
+			Device.Function = TEPI.FunctionType.Gap;
 			Device.Start = true;
 		}
 
