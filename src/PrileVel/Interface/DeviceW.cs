@@ -280,9 +280,9 @@ public class GenericDevice : INotifyPropertyChanged
 
     protected void OnPropertyChanged( string name )
     {
-        Dispatcher?.Invoke(
+        Dispatcher?.Invoke( DispatcherPriority.Send, new Action(
             ()=>PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( name ) )
-        );
+        ) );
     }
 
 
