@@ -7,3 +7,4 @@
 [assembly: System.Reflection.AssemblyTrademarkAttribute("")]
 [assembly: System.Reflection.AssemblyVersionAttribute("3.0.10.0")]
 [assembly: System.Reflection.AssemblyMetadataAttribute("BuildDateTime", "2019-09-16")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Megatester.Tests")]
