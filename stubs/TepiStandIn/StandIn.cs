@@ -101,9 +101,8 @@ namespace TepiStandIn
         private readonly Register[] Registers = new Register[256];
         protected Action<byte[]> Send;
 
-        protected Device(string id, Action<byte[]> send)
+        protected Device(string id)
         {
-            Send = send;
             Declare(String, 0, false, 0);
             Registers[0].Value = Encoding.ASCII.GetBytes(id);
         }
@@ -169,8 +168,9 @@ namespace TepiStandIn
         private CancellationTokenSource Cancel;
         private Task Run;
 
-        public Tester(Action<byte[]> send) : base("TEPI\tv1.0", send)
+        public Tester(Action<byte[]> send) : base("TEPI\tv1.0")
         {
+            Send = send;
             Declare(UInt8, 1, true, 1, 3, Start, Function, 12, 24, 26, 33, 36, 37);
             Declare(UInt32, 4, true, 2, 20);
             Declare(Float, 4, true, 11, 15, 16, 17, 18, 22, 23, 27, 29, 30, 31, 32, 38);
@@ -258,7 +258,7 @@ namespace TepiStandIn
         private byte[] Options = BitConverter.GetBytes(115200u).Concat(new byte[] { 8, 0, 1 }).ToArray();
         private bool Disposed;
 
-        public StandIn(int port = 21320) : base("Serial Hub\tv1.0", null)
+        public StandIn(int port = 21320) : base("Serial Hub\tv1.0")
         {
             Udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
             Send = Transmit;
