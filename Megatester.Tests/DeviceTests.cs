@@ -64,6 +64,18 @@ namespace Megatester.Tests
         }
 
         [Fact]
+        public async Task UdpReceiveEndsWhenCancelled()
+        {
+            var transport = new TransportUDP("127.0.0.1", StandIn.Port);
+            var cancel = new System.Threading.CancellationTokenSource(100);
+            Task<byte[]> receive = transport.ReceiveAsync(cancel.Token);
+            bool ended = await Task.WhenAny(receive, Task.Delay(3000)) == receive;
+            transport.Dispose();
+            Assert.True(ended);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => receive);
+        }
+
+        [Fact]
         public async Task InsulationTestMeasuresTheInjector()
         {
             StandIn.Tester.Insulation = 3.5e9f;

@@ -37,7 +37,10 @@ namespace PrileVel.Connection
 
 		public override async Task<byte[]> ReceiveAsync(CancellationToken cancel)
 		{
-			var result = await UDP.ReceiveAsync();
+			var receive = UDP.ReceiveAsync();
+			await Task.WhenAny(receive, Task.Delay(Timeout.Infinite, cancel));
+			cancel.ThrowIfCancellationRequested();
+			var result = await receive;
 			Logger.Write("TRANSP", Logger.LogLevel.Trace, "<<< [{0}]", BitConverter.ToString(result.Buffer));
 			return result.Buffer;
 		}
