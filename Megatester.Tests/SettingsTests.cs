@@ -74,6 +74,14 @@ namespace Megatester.Tests
             insulation.Load();
             Assert.Equal(700, insulation.HighVoltage);
 
+            // Starts above the default ends are kept on loading and copying.
+            new StrokeSettings { ToVoltage = 160, FromVoltage = 140, ViewToVoltage = 199, ViewFromVoltage = 150, ViewToElongation = 99, ViewFromElongation = 70 }.Save();
+            stroke = new StrokeSettings();
+            stroke.Load();
+            Assert.Equal((140.0, 150.0, 70.0), (stroke.FromVoltage, stroke.ViewFromVoltage, stroke.ViewFromElongation));
+            var copy = new StrokeSettings(stroke);
+            Assert.Equal((140.0, 150.0, 70.0), (copy.FromVoltage, copy.ViewFromVoltage, copy.ViewFromElongation));
+
             var other = new SettingsStore("Other");
             SettingsStore.SetAttribute(other.Root, "ToVoltage", 150.0);
             SettingsStore.SetAttribute(other.Root, "HighVoltage", 700.0);

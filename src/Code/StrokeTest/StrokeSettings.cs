@@ -80,14 +80,18 @@ namespace Megatester.StrokeTest {
     private void CopyFrom(StrokeSettings s) {
       FromVoltage = s.FromVoltage;
       ToVoltage = s.ToVoltage;
+      // Each start is set again after its end: at first it is held under the default end.
+      FromVoltage = s.FromVoltage;
       VoltageStep = s.VoltageStep;
       StepTime = s.StepTime;
       ViewFromVoltage = s.ViewFromVoltage;
       ViewToVoltage = s.ViewToVoltage;
+      ViewFromVoltage = s.ViewFromVoltage;
       MeterDevice = s.MeterDevice;
       MeterPort = s.MeterPort;
       ViewFromElongation = s.ViewFromElongation;
       ViewToElongation = s.ViewToElongation;
+      ViewFromElongation = s.ViewFromElongation;
     }
 
     const string SettingsFileName = "Stroke.config";
@@ -112,14 +116,18 @@ namespace Megatester.StrokeTest {
       SettingsStore.TryGetAttribute(r, "MeterPort", v => MeterPort = v);
       SettingsStore.TryGetAttribute(r, "FromVoltage", (double v) => FromVoltage = v);
       SettingsStore.TryGetAttribute(r, "ToVoltage", (double v) => ToVoltage = v);
+      // Each start is read again after its end: at first it is held under the default end.
+      SettingsStore.TryGetAttribute(r, "FromVoltage", (double v) => FromVoltage = v);
       SettingsStore.TryGetAttribute(r, "VoltageStep", (double v) => VoltageStep = v);
       SettingsStore.TryGetAttribute(r, "StepTime", (double v) => StepTime = v);
       SettingsStore.TryGetAttribute(r, "ViewFromVoltage", (double v) => ViewFromVoltage = v);
       SettingsStore.TryGetAttribute(r, "ViewToVoltage", (double v) => ViewToVoltage = v);
+      SettingsStore.TryGetAttribute(r, "ViewFromVoltage", (double v) => ViewFromVoltage = v);
       SettingsStore.TryGetAttribute(r, "MeterDevice", v => MeterDevice = v);
       SettingsStore.TryGetAttribute(r, "MeterPort", v => MeterPort = v);
       SettingsStore.TryGetAttribute(r, "ViewFromElongation", (double v) => ViewFromElongation = v);
       SettingsStore.TryGetAttribute(r, "ViewToElongation", (double v) => ViewToElongation = v);
+      SettingsStore.TryGetAttribute(r, "ViewFromElongation", (double v) => ViewFromElongation = v);
     }
   }
 }
