@@ -200,7 +200,7 @@ namespace Megatester.StrokeTest {
       State = StateEnum.Transient;
 
       RoutineCancel.Cancel();
-      await DestroyMeter();
+      await Task.WhenAny(RoutineTask);
       State = StateEnum.Stopped;
     }
 
