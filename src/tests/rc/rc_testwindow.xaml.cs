@@ -120,13 +120,13 @@ namespace Megatester.RC_Test {
           if (Device.Function == TEPI.FunctionType.RC && PrevStart == true && Device.Start == false) {
             await Device.StatusRegister.NextValue();
 
-            if (Device.Status.Value.HasFlag(TEPI.StatusFlag.WrongCable)) {
+            if (Device.Status?.HasFlag(TEPI.StatusFlag.WrongCable) == true) {
               MessageBox.Show(Lang["WrongCable"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
             } else {
               Data.Resistance = Device.Resistance;
               Data.Capacitance = Device.Capacitance;
 
-              if (Device.Status.Value.HasFlag(TEPI.StatusFlag.HV_Error)) {
+              if (Device.Status?.HasFlag(TEPI.StatusFlag.HV_Error) == true) {
                 MessageBox.Show(Lang["HV_Error"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
               }
             }

@@ -382,7 +382,7 @@ namespace Megatester.StrokeTest
                             {
                                 await Process.Stop();
                             }
-                            if (Device.Status.Value.HasFlag(TEPI.StatusFlag.WrongCable))
+                            if (Device.Status?.HasFlag(TEPI.StatusFlag.WrongCable) == true)
                             {
                                 MessageBox.Show(Lang["WrongCable"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
                             }

@@ -148,7 +148,7 @@ namespace Megatester.InsulationTest
                     {
                         await Device.StatusRegister.NextValue();
 
-                        if (Device.Status.Value.HasFlag(TEPI.StatusFlag.WrongCable))
+                        if (Device.Status?.HasFlag(TEPI.StatusFlag.WrongCable) == true)
                         {
                             MessageBox.Show(Lang["WrongCable"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
                         }
@@ -157,13 +157,14 @@ namespace Megatester.InsulationTest
                             Data.Resistance = (double?)Device.Insulation;
                             Data.Voltage = (double?)Device.Vinsul;
 
-                            if (Device.Status.Value.HasFlag(TEPI.StatusFlag.HV_Error))
+                            if (Device.Status?.HasFlag(TEPI.StatusFlag.HV_Error) == true)
                                 MessageBox.Show(Lang["HV_Error"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     PrevStart = Device.Start;
 
                     UpdateStatus();
+                    UpdateIndication();
                     break;
                 case nameof(Device.HV):
                     if (Device?.Start == true && Device.Function == TEPI.FunctionType.Insulation)

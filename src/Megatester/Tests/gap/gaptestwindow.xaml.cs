@@ -208,7 +208,7 @@ namespace Megatester.GapTest
 					{
 						await Device.StatusRegister.NextValue();
 
-						if (Device.Status.Value.HasFlag(TEPI.StatusFlag.WrongCable))
+						if (Device.Status?.HasFlag(TEPI.StatusFlag.WrongCable) == true)
 						{
 							MessageBox.Show(Lang["WrongCable"],
 											Lang["Error"],
@@ -218,7 +218,7 @@ namespace Megatester.GapTest
 						else
 						{
 							Data.Gap = Device.Gap;
-							if (Device.Status.Value.HasFlag(TEPI.StatusFlag.HV_Error))
+							if (Device.Status?.HasFlag(TEPI.StatusFlag.HV_Error) == true)
 							{
 								MessageBox.Show(Lang["HV_Error"],
 												Lang["Error"],
