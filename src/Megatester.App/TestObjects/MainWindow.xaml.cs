@@ -578,7 +578,7 @@ namespace Megatester
 						if (hdr.DeviceType == (int)DBT_DEVTYP.DEVICEINTERFACE)
 						{
 							DevBroadcastDeviceInterface intf = (DevBroadcastDeviceInterface)Marshal.PtrToStructure(lparam, typeof(DevBroadcastDeviceInterface));
-							if (intf.Name == HIDDeviceName)
+							if (string.Equals(intf.Name, HIDDeviceName, StringComparison.OrdinalIgnoreCase))
 								Device_Disconnected();
 						}
 					}
@@ -648,7 +648,10 @@ namespace Megatester
 				await Task.Delay(500);
 				string[] pathes = await TEPI.DiscoverHIDPathes();
 				if (pathes.Length > 0)
+				{
+					HIDDeviceName = pathes[0];
 					await Connect(new TransportHID(pathes[0]));
+				}
 			}
 		}
 
@@ -834,6 +837,15 @@ namespace Megatester
 				}
 				catch
 				{
+					while (Controls.Count > 0)
+						RemoveControlSet(Controls.Count - 1);
+					try
+					{
+						LoadState();
+					}
+					catch
+					{
+					}
 					MessageBox.Show(string.Format(Lang["Can't read file"], dlg.FileName), Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 				try
