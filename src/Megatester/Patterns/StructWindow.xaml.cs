@@ -180,23 +180,30 @@ namespace PrileVel
 		private void WriteButton_Click(object sender, RoutedEventArgs e)
 		{
 			var controler = Control.GetEnumerator();
-			Property.SetValue(Device, GetStructValues(StructType, Property.GetValue(Device),
-				t =>
-				{
-					object x = null;
-					if (!controler.MoveNext()) return x;
-					if (t == typeof(bool)) x = ((ComboBox)controler.Current).SelectedValue;
-					else if (t.IsEnum)     x = ((ComboBox)controler.Current).SelectedValue;
-					else if (t == typeof(byte))   x = Byte.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(sbyte))  x = SByte.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(short))  x = Int16.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(ushort)) x = UInt16.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(int))    x = Int32.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(uint))   x = UInt32.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(float))  x = Single.Parse(((TextBox)controler.Current).Text);
-					else if (t == typeof(double)) x = Double.Parse(((TextBox)controler.Current).Text);
-					return x;
-				}));
+			try
+			{
+				Property.SetValue(Device, GetStructValues(StructType, Property.GetValue(Device),
+					t =>
+					{
+						object x = null;
+						if (!controler.MoveNext()) return x;
+						if (t == typeof(bool)) x = ((ComboBox)controler.Current).SelectedValue;
+						else if (t.IsEnum)     x = ((ComboBox)controler.Current).SelectedValue;
+						else if (t == typeof(byte))   x = Byte.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(sbyte))  x = SByte.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(short))  x = Int16.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(ushort)) x = UInt16.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(int))    x = Int32.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(uint))   x = UInt32.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(float))  x = Single.Parse(((TextBox)controler.Current).Text);
+						else if (t == typeof(double)) x = Double.Parse(((TextBox)controler.Current).Text);
+						return x;
+					}));
+			}
+			catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+			{
+				MessageBox.Show(ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+			}
 		}
 
 		private void Window_Closed(object sender, EventArgs e)
