@@ -275,7 +275,7 @@ public class GenericDevice : INotifyPropertyChanged
 
 
 
-    #region Mid-level value InterData
+    #region Mid-level value interface
     public event PropertyChangedEventHandler PropertyChanged;
 
     protected void OnPropertyChanged( string name )
@@ -365,7 +365,7 @@ public class GenericDevice : INotifyPropertyChanged
         {
             AckReceptionEvent.Reset();
             Device.SetRegister( Number, Type, data, ( object userdata, CancellationToken cancel )=>{
-                if( AckReceptionEvent.Wait( GenericDevice.TransmitterQueueSize, cancel ) ) // it should be much faster, but an infinite waiter will deadlock
+                if( AckReceptionEvent.Wait( 100, cancel ) ) // it should be much faster, but an infinite waiter will deadlock
                 {
                     if( AckSuccess )
                         DecodeValue( (byte[])userdata, 0, data.Length ); // reset the value only if the acknowledge is successful
@@ -406,7 +406,7 @@ public class GenericDevice : INotifyPropertyChanged
         {
             ValueReceptionEvent.Reset();
             Device.QueryRegister( Number, ( object userdata, CancellationToken cancel )=>{
-                return ValueReceptionEvent.Wait( GenericDevice.TransmitterQueueSize, cancel );  // it should be much faster, but an infinite waiter will deadlock
+                return ValueReceptionEvent.Wait( 100, cancel );  // it should be much faster, but an infinite waiter will deadlock
             },
             null );
         }
@@ -1008,7 +1008,7 @@ public class GenericDevice : INotifyPropertyChanged
 
 
 
-    #region Low-level low-level protocol parsing
+    #region Low-level protocol parsing
     private void ProcessBody( byte[] body )
     {
         Logger.Write( "DEVICE", Logger.LogLevel.Trace, "<- {0}", BitConverter.ToString( body ) );
@@ -1138,36 +1138,36 @@ public class GenericDevice : INotifyPropertyChanged
                     }
                 }
 
-                string EncodeAnswer;
+                string answer;
                 switch( acode )
                 {
                 case AnswerCode.Ok:
-                    EncodeAnswer="ok";
+                    answer="ok";
                     break;
                 case AnswerCode.Error:
-                    EncodeAnswer="error";
+                    answer="error";
                     break;
                 case AnswerCode.WrongProtocol:
-                    EncodeAnswer="wrong protocol";
+                    answer="wrong protocol";
                     break;
                 case AnswerCode.WrongParameter:
-                    EncodeAnswer="wrong parameter";
+                    answer="wrong parameter";
                     break;
                 case AnswerCode.WrongDataType:
-                    EncodeAnswer="wrong data type";
+                    answer="wrong data type";
                     break;
                 case AnswerCode.WrongRegisterValue:
-                    EncodeAnswer="wrong register value";
+                    answer="wrong register value";
                     break;
                 case AnswerCode.WrongRegisterNumber:
-                    EncodeAnswer="wrong register number";
+                    answer="wrong register number";
                     break;
                 default:
-                    EncodeAnswer="unknown answer";
+                    answer="unknown answer";
                     break;
                 }
 
-                Logger.Write( "DEVICE", Logger.LogLevel.Debug, "{0} command {1}", opname, EncodeAnswer );
+                Logger.Write( "DEVICE", Logger.LogLevel.Debug, "{0} command {1}", opname, answer );
 
                 return true;
             }

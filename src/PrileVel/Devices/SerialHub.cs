@@ -95,7 +95,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         MAC_Register.Value = value?.GetAddressBytes();
         }
       }
@@ -132,7 +131,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         FixedAddressRegister.Value = value?.GetAddressBytes();
         }
       }
@@ -159,7 +157,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         AutoConnectServerRegister.Value = value?.GetAddressBytes();
         }
       }
@@ -220,7 +217,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         FixedNetworkMaskRegister.Value = value?.GetAddressBytes();
         }
       }
@@ -236,7 +232,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         DHCPServerAddressRegister.Value = value?.GetAddressBytes();
         }
       }
@@ -252,7 +247,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         DHCPServerMaskRegister.Value = value?.GetAddressBytes();
         }
       }
@@ -268,7 +262,6 @@ namespace PrileVel.Devices
         }
       set
         {
-        // Property setter
         DHCPServerClientAddressRegister.Value = value?.GetAddressBytes();
         }
       }

@@ -186,7 +186,7 @@ namespace PrileVel.Devices
         [Value(8)] public float? Capacitance { get { return CapacitanceRegister.Value; } }
         [Value(9)] public float? Insulation { get { return InsulationRegister.Value; } }
         [Value(10)] public float? HV { get { return HV_Register.Value; } }
-        [ConfigValue(11)] public float? Vref { get { return Vref_Register.Value; } set { Vref_Register.Value = (float?)value; } }
+        [ConfigValue(11)] public float? Vref { get { return Vref_Register.Value; } set { Vref_Register.Value = value; } }
         [DebugValue(12)] public CalibrationModeEnum? CalibrationMode { get { if (CalibrationModeRegister.Value == null) return null; return (CalibrationModeEnum?)(CalibrationModeRegister.Value ?? 0); } set { CalibrationModeRegister.Value = (byte?)value; } }
         [ConfigValue(13)] public ChannelCalibrationData? ChannelCalibration
         {
@@ -261,10 +261,10 @@ namespace PrileVel.Devices
             }
         }
 
-        [ConfigValue(15)] public float? CurrentSource { get { return CurrentSourceRegister.Value; } set { CurrentSourceRegister.Value = (float?)value; } }
-        [ConfigValue(16)] public float? R1 { get { return R1_Register.Value; } set { R1_Register.Value = (float?)value; } }
-        [ConfigValue(17)] public float? R2 { get { return R2_Register.Value; } set { R2_Register.Value = (float?)value; } }
-        [ConfigValue(18)] public float? R3 { get { return R3_Register.Value; } set { R3_Register.Value = (float?)value; } }
+        [ConfigValue(15)] public float? CurrentSource { get { return CurrentSourceRegister.Value; } set { CurrentSourceRegister.Value = value; } }
+        [ConfigValue(16)] public float? R1 { get { return R1_Register.Value; } set { R1_Register.Value = value; } }
+        [ConfigValue(17)] public float? R2 { get { return R2_Register.Value; } set { R2_Register.Value = value; } }
+        [ConfigValue(18)] public float? R3 { get { return R3_Register.Value; } set { R3_Register.Value = value; } }
 
         [Value(19)] public CableType? Cable { get { if (CableRegister.Value == null) return null; return (CableType?)(CableRegister.Value ?? 0); } }
 
@@ -272,22 +272,22 @@ namespace PrileVel.Devices
 
         [DebugValue(21)] public InputBits? Input { get { if (InputRegister.Value == null) return null; return (InputBits?)(InputRegister.Value ?? 0); } }
 
-        [Value(22)] public float? HVset { get { return HVset_Register.Value; } set { HVset_Register.Value = (float?)value; } }
-        [DebugValue(23)] public float? DACset { get { return DACset_Register.Value; } set { DACset_Register.Value = (float?)value; } }
+        [Value(22)] public float? HVset { get { return HVset_Register.Value; } set { HVset_Register.Value = value; } }
+        [DebugValue(23)] public float? DACset { get { return DACset_Register.Value; } set { DACset_Register.Value = value; } }
 
         [DebugValue(24)] public HV_ModeType? HV_Mode { get { if (HV_ModeRegister.Value == null) return null; return (HV_ModeType?)(HV_ModeRegister.Value ?? 0); } set { HV_ModeRegister.Value = (byte?)value; } }
         [DebugValue(25)] public float? DACvalue { get { return DACvalue_Register.Value; } }
 
         [DebugValue(26)] public IRangeType? IRange { get { if (IRangeRegister.Value == null) return null; return (IRangeType?)(IRangeRegister.Value ?? 0); } set { IRangeRegister.Value = (byte?)value; } }
 
-        [Value(27)] public float? Vstroke { get { return Vstroke_Register.Value; } set { Vstroke_Register.Value = (float?)value; } }
+        [Value(27)] public float? Vstroke { get { return Vstroke_Register.Value; } set { Vstroke_Register.Value = value; } }
         [Value(28)] public bool? StrokeBegin { get { if (StrokeBeginRegister.Value == null) return null; else return (StrokeBeginRegister.Value ?? 0) != 0; } }
 
-        [Value(29)] public float? Vresist { get { return Vresist_Register.Value; } set { Vresist_Register.Value = (float?)value; } }
-        [Value(30)] public float? Vinsul { get { return Vinsul_Register.Value; } set { Vinsul_Register.Value = (float?)value; } }
+        [Value(29)] public float? Vresist { get { return Vresist_Register.Value; } set { Vresist_Register.Value = value; } }
+        [Value(30)] public float? Vinsul { get { return Vinsul_Register.Value; } set { Vinsul_Register.Value = value; } }
 
-        [ConfigValue(31)] public float? R4 { get { return R4_Register.Value; } set { R4_Register.Value = (float?)value; } }
-        [ConfigValue(32)] public float? R5 { get { return R5_Register.Value; } set { R5_Register.Value = (float?)value; } }
+        [ConfigValue(31)] public float? R4 { get { return R4_Register.Value; } set { R4_Register.Value = value; } }
+        [ConfigValue(32)] public float? R5 { get { return R5_Register.Value; } set { R5_Register.Value = value; } }
 
         [ConfigValue(33)] public bool? UI_On { get { if (UI_On_Register.Value == null) return null; else return (UI_On_Register.Value ?? 0) != 0; } set { if (value == null) UI_On_Register.Value = null; else UI_On_Register.Value = (byte)(((bool)value) ? 1 : 0); } }
 
@@ -298,7 +298,7 @@ namespace PrileVel.Devices
 
         [ConfigValue(37)] public SoundEnum? Sound { get { if (SoundRegister.Value == null) return null; return (SoundEnum?)(SoundRegister.Value ?? 0); } set { SoundRegister.Value = (byte?)value; } }
 
-        [ConfigValue(38)] public float? Contrast { get { return ContrastRegister.Value; } set { ContrastRegister.Value = (float?)value; } }
+        [ConfigValue(38)] public float? Contrast { get { return ContrastRegister.Value; } set { ContrastRegister.Value = value; } }
 
         // --------------------------------------------------------------- METHODS
 

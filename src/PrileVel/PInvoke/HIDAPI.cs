@@ -28,6 +28,6 @@ namespace PrileVel.PInvoke
 		private static extern void HidD_GetHidGuid(ref Guid hidGuid);
 
 		/// <summary>Gets HID system interface GUID.</summary>
-		public static Guid GUID() { Guid result; result = new Guid(); HidD_GetHidGuid(ref result); return result; }
+		public static Guid GUID() { Guid result = new Guid(); HidD_GetHidGuid(ref result); return result; }
 	}
 }

@@ -69,8 +69,7 @@ namespace PrileVel.PInvoke {
         private static extern bool SetupDiDestroyDeviceInfoList([In] IntPtr DeviceInfoSet);
         
         public static List<string> GetClassDevPathes(Guid classguid) {
-            IntPtr DeviceInfoSet;
-            DeviceInfoSet = SetupDiGetClassDevs(ref classguid, null, IntPtr.Zero, DIGCF.PRESENT | DIGCF.DEVICEINTERFACE);
+            IntPtr DeviceInfoSet = SetupDiGetClassDevs(ref classguid, null, IntPtr.Zero, DIGCF.PRESENT | DIGCF.DEVICEINTERFACE);
             if (DeviceInfoSet.ToInt64() == -1) {
                 throw new WinAPI.Exception("Failed to get device list.");
             }
