@@ -7,7 +7,6 @@ using System.IO;
 using System.Windows.Threading;
 using System.Diagnostics;
 using System.Threading;
-using Standard;
 
 namespace Megatester {
     public partial class App : Application {

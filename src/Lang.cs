@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PrileVel;
-using Standard;
 
 namespace Megatester {
     public class Lang : PrileVel.Lang {

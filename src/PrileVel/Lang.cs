@@ -33,7 +33,7 @@ namespace PrileVel {
     }
 
 
-    // Export the current phrases to a Voodoo LANG file.
+    // Export the current phrases to a .lng file.
     public void Export(string filename)
     {
       
@@ -47,7 +47,7 @@ namespace PrileVel {
 
 
 
-    // Import phrases from a Voodoo LANG file, adding words if necessary.
+    // Import phrases from a .lng file, adding words if necessary.
     public void Import(string filename)
     {
       StreamReader sr = new StreamReader(filename, Encoding.UTF8);
