@@ -561,7 +561,7 @@ namespace Megatester
 						if (hdr.DeviceType == (int)DBT_DEVTYP.DEVICEINTERFACE)
 						{
 							DevBroadcastDeviceInterface intf = (DevBroadcastDeviceInterface)Marshal.PtrToStructure(lparam, typeof(DevBroadcastDeviceInterface));
-							if (intf.Name.IndexOf("VID_0483&PID_4f53", StringComparison.OrdinalIgnoreCase) >= 0)
+							if (intf.Name.IndexOf(TEPI.VID_PID, StringComparison.OrdinalIgnoreCase) >= 0)
 							{
 								HIDDeviceName = intf.Name;
 								Connect(new TransportHID(intf.Name));
@@ -860,7 +860,7 @@ namespace Megatester
 
 		#endregion
 
-		#region  Setup.config
+		#region  Megatester.config
 
 		private void ShowSetupWindow()
 		{

@@ -101,7 +101,7 @@ namespace Megatester.GapTest
 		{
 			UpdateBackground();
 
-			if ((Data?.Gap == null || double.IsNaN((double)Data.Gap)))
+			if (Data?.Gap == null || double.IsNaN((double)Data.Gap))
 			{
 				DBox.Content = $"D = --.- {Lang["um"]}";
 			}

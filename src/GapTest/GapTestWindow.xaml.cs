@@ -157,7 +157,7 @@ namespace Megatester.GapTest
 
 		public void UpdateDevice(TEPI device)
 		{
-			if (!object.ReferenceEquals(Device, device))
+			if (Device != device)
 			{
 				if (Device != null)
 				{
@@ -213,7 +213,7 @@ namespace Megatester.GapTest
 							MessageBox.Show(Lang["WrongCable"],
 											Lang["Error"],
 											MessageBoxButton.OK,
-											MessageBoxImage.Hand);
+											MessageBoxImage.Error);
 						}
 						else
 						{
@@ -223,7 +223,7 @@ namespace Megatester.GapTest
 								MessageBox.Show(Lang["HV_Error"],
 												Lang["Error"],
 												MessageBoxButton.OK,
-												MessageBoxImage.Hand);
+												MessageBoxImage.Error);
 							}
 						}
 					}
@@ -242,7 +242,7 @@ namespace Megatester.GapTest
 		{
 			if (Device?.Gap != null && Device?.Start == true && Device?.Function == TEPI.FunctionType.Gap)
 			{
-				Gap_Gauge.Value = (Device?.Gap == null) ? default(double?) : (double)Device.Gap * 1000000;
+				Gap_Gauge.Value = (double)Device.Gap * 1000000;
 			}
 			else
 			{

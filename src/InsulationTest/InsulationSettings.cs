@@ -108,11 +108,11 @@ namespace Megatester.InsulationTest {
       TextBox box = (TextBox)sender;
       if (e.Delta != 0) {
         try {
-          Double Button = float.Parse(box.Text, CultureInfo.InvariantCulture);
+          double value = float.Parse(box.Text, CultureInfo.InvariantCulture);
           if (e.Delta > 0) {
-            box.Text = M.IncRound(Button, 50.0).ToString(CultureInfo.InvariantCulture);
+            box.Text = M.IncRound(value, 50.0).ToString(CultureInfo.InvariantCulture);
           } else {
-            box.Text = M.DecRound(Button, 50.0).ToString(CultureInfo.InvariantCulture);
+            box.Text = M.DecRound(value, 50.0).ToString(CultureInfo.InvariantCulture);
           }
           box.GetBindingExpression(TextBox.TextProperty).UpdateSource();
         } catch {
@@ -138,7 +138,7 @@ namespace Megatester.InsulationTest {
               e.Handled = true;
               break;
             case Key.End:
-              box.Text = 1000.0.ToString(CultureInfo.InvariantCulture);
+              box.Text = InsulationSettings.MaxHighVoltage.ToString(CultureInfo.InvariantCulture);
               box.GetBindingExpression(TextBox.TextProperty).UpdateSource();
               e.Handled = true;
               break;

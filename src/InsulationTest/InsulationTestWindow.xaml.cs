@@ -38,8 +38,8 @@ namespace Megatester.InsulationTest
             HV_Gauge.TickStep = 100.0;
             HV_Gauge.SubTicks = 5;
 
-            HVset_Slider.Minimum = 50;
-            HVset_Slider.Maximum = 1000;
+            HVset_Slider.Minimum = InsulationSettings.MinHighVoltage;
+            HVset_Slider.Maximum = InsulationSettings.MaxHighVoltage;
             HVset_Slider.Value = 300;
 
             try
@@ -154,8 +154,8 @@ namespace Megatester.InsulationTest
                         }
                         else
                         {
-                            Data.Resistance = (double?)Device.Insulation;
-                            Data.Voltage = (double?)Device.Vinsul;
+                            Data.Resistance = Device.Insulation;
+                            Data.Voltage = Device.Vinsul;
 
                             if (Device.Status?.HasFlag(TEPI.StatusFlag.HV_Error) == true)
                                 MessageBox.Show(Lang["HV_Error"], Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
@@ -180,7 +180,7 @@ namespace Megatester.InsulationTest
 
         private void UpdateIndication()
         {
-            double? HV = (double?)Device?.HV;
+            double? HV = Device?.HV;
 
             if (HV_Gauge != null)
             {
@@ -195,15 +195,15 @@ namespace Megatester.InsulationTest
             {
                 if (HV != null && !double.IsNaN((double)HV) && Device?.Start == true && Device?.Function == TEPI.FunctionType.Insulation)
                 {
-                    HV_Box.Content = "" + string.Format(CultureInfo.InvariantCulture, "{0:000} {1}", HV, Lang["V"]);
+                    HV_Box.Content = string.Format(CultureInfo.InvariantCulture, "{0:000} {1}", HV, Lang["V"]);
                 }
                 else
-                    HV_Box.Content = "" + string.Format("---- {0}", Lang["V"]);
+                    HV_Box.Content = string.Format("---- {0}", Lang["V"]);
             }
 
             if (HVset_Box != null)
             {
-                HVset_Box.Content = "" + string.Format(CultureInfo.InvariantCulture, "{0:0} {1}", (HVset_Slider != null) ? HVset_Slider.Value : 0, Lang["V"]);
+                HVset_Box.Content = string.Format(CultureInfo.InvariantCulture, "{0:0} {1}", (HVset_Slider != null) ? HVset_Slider.Value : 0, Lang["V"]);
             }
         }
 
@@ -211,7 +211,7 @@ namespace Megatester.InsulationTest
         {
             if (Data?.Resistance == null || double.IsNaN((double)Data.Resistance))
             {
-                ResistanceBox.Content = "" + string.Format("--- {0}", Lang["Mohm"]);
+                ResistanceBox.Content = string.Format("--- {0}", Lang["Mohm"]);
             }
             else if (Data.Resistance > 9.99e9)
             {
@@ -219,15 +219,15 @@ namespace Megatester.InsulationTest
             }
             else if (Data.Resistance >= 1e9)
             {
-                ResistanceBox.Content = "" + string.Format(CultureInfo.InvariantCulture, "{0:0.00} {1}", Data.Resistance * 1e-9, Lang["Gohm"]);
+                ResistanceBox.Content = string.Format(CultureInfo.InvariantCulture, "{0:0.00} {1}", Data.Resistance * 1e-9, Lang["Gohm"]);
             }
             else if (Data.Resistance >= 1e6)
             {
-                ResistanceBox.Content = "" + string.Format(CultureInfo.InvariantCulture, "{0:000} {1}", Data.Resistance * 1e-6, Lang["Mohm"]);
+                ResistanceBox.Content = string.Format(CultureInfo.InvariantCulture, "{0:000} {1}", Data.Resistance * 1e-6, Lang["Mohm"]);
             }
             else
             {
-                ResistanceBox.Content = "" + string.Format("<001 {0}", Lang["Mohm"]);
+                ResistanceBox.Content = string.Format("<001 {0}", Lang["Mohm"]);
             }
         }
 
@@ -310,7 +310,7 @@ namespace Megatester.InsulationTest
         {
             Device.AutoSend = true;
             Device.Function = TEPI.FunctionType.Insulation;
-            Device.Vinsul = (float)(HVset_Slider.Value);
+            Device.Vinsul = (float)HVset_Slider.Value;
             Device.Start = true;
         }
 
@@ -391,14 +391,14 @@ namespace Megatester.InsulationTest
                     case System.Windows.Input.Key.End:
                         if (HVset_Slider.IsEnabled)
                         {
-                            HVset_Slider.Value = 1000;
+                            HVset_Slider.Value = InsulationSettings.MaxHighVoltage;
                             e.Handled = true;
                         }
                         break;
                     case System.Windows.Input.Key.Home:
                         if (HVset_Slider.IsEnabled)
                         {
-                            HVset_Slider.Value = 50;
+                            HVset_Slider.Value = InsulationSettings.MinHighVoltage;
                             e.Handled = true;
                         }
                         break;
