@@ -288,11 +288,11 @@ namespace Megatester.StrokeTest
             MicrometerGroup.Header = Lang["Micrometer"];
             DeviceLabel.Content = Lang["Device"];
             PortLabel.Content = Lang["Port"];
-            GapViewLabel.Content = Lang["View"];
-            GapViewFromLabel.Content = Lang["From"];
-            GapViewFromUnitLabel.Content = Lang["um"];
-            GapViewToLabel.Content = Lang["To"];
-            GapViewToUnitLabel.Content = Lang["um"];
+            ElongationViewLabel.Content = Lang["View"];
+            ElongationViewFromLabel.Content = Lang["From"];
+            ElongationViewFromUnitLabel.Content = Lang["um"];
+            ElongationViewToLabel.Content = Lang["To"];
+            ElongationViewToUnitLabel.Content = Lang["um"];
             OkButton.Content = Lang["Ok"];
             CancelButton.Content = Lang["Cancel"];
             ResetButton.Content = Lang["Reset"];
