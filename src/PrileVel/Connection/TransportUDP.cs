@@ -38,7 +38,9 @@ namespace PrileVel.Connection
 		public override async Task<byte[]> ReceiveAsync(CancellationToken cancel)
 		{
 			var receive = UDP.ReceiveAsync();
-			await Task.WhenAny(receive, Task.Delay(Timeout.Infinite, cancel));
+			var cancelled = new TaskCompletionSource<bool>();
+			using (cancel.Register(() => cancelled.TrySetResult(true)))
+				await Task.WhenAny(receive, cancelled.Task);
 			cancel.ThrowIfCancellationRequested();
 			var result = await receive;
 			Logger.Write("TRANSP", Logger.LogLevel.Trace, "<<< [{0}]", BitConverter.ToString(result.Buffer));
