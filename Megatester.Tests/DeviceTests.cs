@@ -61,6 +61,10 @@ namespace Megatester.Tests
             TEPI tepi = await Connect();
             Assert.StartsWith(TEPI.DeviceIdPrefix, tepi.Id);
             Assert.StartsWith(SerialHub.DeviceIdPrefix, Hub.Id);
+
+            // A port options reply too short for its seven bytes is logged and dropped, not read past its end.
+            MethodInfo process = typeof(SerialHub).GetMethod("ProcessPacket", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True((bool)process.Invoke(Hub, new object[] { new byte[] { 176, 2, 0, 0, 194, 1, 0, 8, 0 } }));
         }
 
         [Fact]

@@ -28,19 +28,31 @@ namespace Megatester.Tests
             Assert.Contains("*0006 Close", lines);
             File.WriteAllLines(file, lines.Select(l => l == "*0006 Close" ? "*0006 Shut\ndown" : l));
 
+            int changed = 0;
+            lang.PropertyChanged += (sender, e) => changed++;
             lang.Import(file);
             Assert.Equal("Shut\ndown", lang["Close"]);
             Assert.Equal("Settings", lang["Settings"]);
+            Assert.Equal(1, changed);
+            lang.Current = "UA";
             lang.Current = "EN";
+            Assert.Equal("Shut\ndown", lang["Close"]);
+
+            File.WriteAllLines(file, lines);
+            lang.Import(file);
         }
 
         [Fact]
         public void CommandLineKeepsNamesAndSkipsWhatIsNotOne()
         {
-            var line = new CommandLine(new[] { "Log.Level=Debug", "Engineer", "-x" });
+            var line = new CommandLine(new[] { "Log.Level=Info", "Engineer", "-x", "Log.Level=ScopeTrace" });
             Assert.Equal(2, line.Arguments.Count);
-            Assert.Equal("Debug", line.Arguments["Log.Level"]);
+            Assert.Equal("ScopeTrace", line.Arguments["Log.Level"]);
             Assert.Equal("", line.Arguments["Engineer"]);
+
+            Logger.Level = Logger.LogLevel.ScopeTrace;
+            Logger.Write("APP", Logger.LogLevel.ScopeTrace, "Arg {0}", "Log.Level");
+            Logger.Level = Logger.LogLevel.Info;
         }
     }
 }

@@ -19,8 +19,7 @@ namespace PrileVel
 
 				if (match.Success)
 				{
-					Arguments.Add(match.Groups["name"].Value,
-								  match.Groups["value"].Value.Trim());
+					Arguments[match.Groups["name"].Value] = match.Groups["value"].Value.Trim();
 				}
 			}
 		}

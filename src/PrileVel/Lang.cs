@@ -92,7 +92,8 @@ namespace PrileVel {
           W[Nr[current]] += "\n" + line; // Allow lines to continue phrase.
       }
 
-      Words = W;
+      LangTable[Current_] = W;
+      Current = Current_;
       sr.Close();
     }
 	

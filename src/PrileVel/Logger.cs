@@ -11,7 +11,7 @@ namespace PrileVel {
     // Controls the type and detail of messages that are output.
     public enum LogLevel {All, ScopeTrace, Trace, Debug, Info, Warning, Error, Fatal, None};
     private static Dictionary<LogLevel, char> LogLevelText = new Dictionary<LogLevel, char>() {
-      {LogLevel.All, ' '}, {LogLevel.Trace, ')'}, {LogLevel.Debug, '*'}, {LogLevel.Info, '-'},
+      {LogLevel.All, ' '}, {LogLevel.ScopeTrace, '('}, {LogLevel.Trace, ')'}, {LogLevel.Debug, '*'}, {LogLevel.Info, '-'},
       {LogLevel.Warning, '?'}, {LogLevel.Error, '!'}, {LogLevel.Fatal, '%'}, {LogLevel.None, ' '}};
 
     public static LogLevel Level = LogLevel.Info;

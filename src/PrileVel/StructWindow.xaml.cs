@@ -209,6 +209,7 @@ namespace PrileVel
 		private void Window_Closed(object sender, EventArgs e)
 		{
 			AutoQueryCancel.Cancel();
+			Device.PropertyChanged -= Device_PropertyChanged;
 		}
 
 		private void AutoQueryBox_Click(object sender, RoutedEventArgs e)

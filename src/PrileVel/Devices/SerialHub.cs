@@ -402,8 +402,11 @@ namespace PrileVel.Devices
 
       public void PortOptionsReceived(byte[] data, int index, int count)
         {
-        if (count < 6)
+        if (count < 7)
+          {
           Logger.Write("DEVICE", Logger.LogLevel.Error, "Too short hub port options body received");
+          return;
+          }
         BinaryReader reader = new BinaryReader(new MemoryStream(data, index, count));
         Options_.BaudRate = reader.ReadUInt32();
         Options_.DataBits = reader.ReadByte();

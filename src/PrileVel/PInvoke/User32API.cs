@@ -57,7 +57,7 @@ namespace PrileVel.PInvoke {
             };
             filter.Size = Marshal.SizeOf(filter);
             IntPtr handle = RegisterDeviceNotification(helper.Handle, ref filter, DEVICE_NOTIFY.WINDOW_HANDLE);
-            if (handle.ToInt64() == -1) {
+            if (handle == IntPtr.Zero) {
                 throw new WinAPI.Exception("Can't register USB device notification");
             }
             var source = HwndSource.FromHwnd(helper.Handle);
