@@ -21,9 +21,9 @@ namespace Megatester {
             // Logger
             //
 
-            if (CommandLine.Arguments.ContainsKey("Log.Level")) {
+            if (CommandLine.Arguments.ContainsKey("Log.Level") && Enum.TryParse(CommandLine.Arguments["Log.Level"], out Logger.LogLevel level)) {
 
-                Logger.Level = (Logger.LogLevel)Enum.Parse(typeof(Logger.LogLevel), CommandLine.Arguments["Log.Level"]);
+                Logger.Level = level;
             }
 
             if (CommandLine.Arguments.ContainsKey("Log.File")) {

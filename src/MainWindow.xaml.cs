@@ -564,7 +564,17 @@ namespace Megatester
 							if (intf.Name.IndexOf(TEPI.VID_PID, StringComparison.OrdinalIgnoreCase) >= 0)
 							{
 								HIDDeviceName = intf.Name;
-								Connect(new TransportHID(intf.Name));
+								Dispatcher.InvokeAsync(async () =>
+								{
+									try
+									{
+										await Connect(new TransportHID(intf.Name));
+									}
+									catch
+									{
+										MessageBox.Show(string.Format(Lang["Failed connecting"], intf.Name), Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
+									}
+								});
 							}
 						}
 					}
@@ -645,12 +655,19 @@ namespace Megatester
 			}
 			else
 			{
-				await Task.Delay(500);
-				string[] pathes = await TEPI.DiscoverHIDPathes();
-				if (pathes.Length > 0)
+				try
 				{
-					HIDDeviceName = pathes[0];
-					await Connect(new TransportHID(pathes[0]));
+					await Task.Delay(500);
+					string[] pathes = await TEPI.DiscoverHIDPathes();
+					if (pathes.Length > 0)
+					{
+						HIDDeviceName = pathes[0];
+						await Connect(new TransportHID(pathes[0]));
+					}
+				}
+				catch
+				{
+					MessageBox.Show(string.Format(Lang["Failed connecting"], HIDDeviceName), Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 		}
@@ -885,6 +902,8 @@ namespace Megatester
 			XmlElement win = store.Document.CreateElement("MainWindow");
 			SettingsStore.SetAttribute(win, "Width", Width);
 			SettingsStore.SetAttribute(win, "Height", Height);
+			SettingsStore.SetAttribute(win, "Left", RestoreBounds.Left);
+			SettingsStore.SetAttribute(win, "Top", RestoreBounds.Top);
 			SettingsStore.SetAttribute(win, "State", (int)WindowState);
 			root.AppendChild(win);
 

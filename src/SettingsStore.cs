@@ -33,9 +33,9 @@ namespace Megatester {
 
         public void SaveToFile(string filepath) {
 
-            StreamWriter stream = new StreamWriter(filepath);
-            Document.Save(stream);
-            stream.Close();
+            using (StreamWriter stream = new StreamWriter(filepath)) {
+                Document.Save(stream);
+            }
         }
 
         static public SettingsStore Load(string filename) {
@@ -49,11 +49,10 @@ namespace Megatester {
 
         static public SettingsStore LoadFromFile(string filepath) {
 
-            StreamReader stream = new StreamReader(filepath);
-
             XmlDocument document = new XmlDocument();
-            document.Load(stream);
-            stream.Close();
+            using (StreamReader stream = new StreamReader(filepath)) {
+                document.Load(stream);
+            }
 
             return new SettingsStore(document);
         }
