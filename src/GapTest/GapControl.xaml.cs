@@ -30,6 +30,10 @@ namespace Megatester.GapTest
 			get { return Data_; }
 			set
 			{
+				if (Data_ != null)
+				{
+					Data_.PropertyChanged -= Data_PropertyChanged;
+				}
 				Data_ = value;
 
 				if (Data_ != null)

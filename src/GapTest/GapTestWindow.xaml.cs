@@ -427,7 +427,10 @@ namespace Megatester.GapTest
 				writer = new StreamWriter(NotesFileName);
 				writer.Write(NotesBox.Text);
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex.Message, Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
+			}
 			finally
 			{
 				if (writer != null) { writer.Close(); }

@@ -27,6 +27,7 @@ namespace Megatester.InjectorTest
     public InjectorInfo Data {
       get { return Data_; }
       set {
+        if (Data_ != null) Data_.PropertyChanged -= Data_PropertyChanged;
         Data_ = value;
         if (Data_ != null) Data.PropertyChanged += Data_PropertyChanged;
         Update();

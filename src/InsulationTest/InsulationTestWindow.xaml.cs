@@ -488,8 +488,9 @@ namespace Megatester.InsulationTest
                     sw = new StreamWriter(NotesFileName);
                     sw.Write(NotesBox.Text);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 finally
                 {

@@ -41,13 +41,13 @@ namespace Megatester.InsulationTest
       double width = ActualWidth - 32;
 
       for (double x = FromValue; x <= ToValue; x += TickStep) {
-        double p = zero + Math.Round(width * x / (ToValue - FromValue));
+        double p = zero + Math.Round(width * (x - FromValue) / (ToValue - FromValue));
         dc.DrawLine(pen, new Point(p, 16), new Point(p, 24));
 
         for (int i = 1; i < SubTicks; i++) {
           double x1 = x + i * TickStep / SubTicks;
           if (x1 > ToValue) break;
-          double p1 = Math.Round(zero + width * x1 / (ToValue - FromValue));
+          double p1 = Math.Round(zero + width * (x1 - FromValue) / (ToValue - FromValue));
           dc.DrawLine(pen, new Point(p1, 20), new Point(p1, 24));
         }
 
@@ -65,7 +65,7 @@ namespace Megatester.InsulationTest
         if (value < FromValue) value = FromValue;
         if (value > ToValue) value = ToValue;
 
-        dc.DrawRectangle(IndicatorBrush, null, new Rect(zero - 1, indicatorY + 0, (width + 2) * value / (ToValue - FromValue), IndicatorWidth));
+        dc.DrawRectangle(IndicatorBrush, null, new Rect(zero - 1, indicatorY + 0, (width + 2) * (value - FromValue) / (ToValue - FromValue), IndicatorWidth));
       }
     }
   }

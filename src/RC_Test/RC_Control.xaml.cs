@@ -91,6 +91,8 @@ namespace Megatester.RC_Test
             get => Data_;
             set
             {
+                if (Data_ != null)
+                    Data_.PropertyChanged -= Data_PropertyChanged;
                 Data_ = value;
                 if (Data_ != null)
                     Data.PropertyChanged += Data_PropertyChanged;

@@ -309,7 +309,8 @@ namespace Megatester.RC_Test {
       try {
         Writer = new StreamWriter(NotesFileName);
         Writer.Write(NotesBox.Text);
-      } catch {
+      } catch (Exception ex) {
+        MessageBox.Show(ex.Message, Lang["Error"], MessageBoxButton.OK, MessageBoxImage.Error);
       } finally {
         Writer?.Close();
       }

@@ -31,6 +31,7 @@ namespace Megatester.StrokeTest {
     }
 
     protected override void OnInitialized(EventArgs e) {
+      base.OnInitialized(e);
       if (MinWidth < 100) MinWidth = 100;
       if (MinHeight < 100) MinHeight = 100;
     }

@@ -23,6 +23,9 @@ namespace Megatester.StrokeTest {
     public StrokeTestResult Data {
       get => Data_;
       set {
+        if (Data_ != null) {
+          Data_.PropertyChanged -= Data_PropertyChanged;
+        }
         Data_ = value;
         if (Data_ != null) {
           Data.PropertyChanged += Data_PropertyChanged;
