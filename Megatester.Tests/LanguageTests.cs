@@ -28,12 +28,9 @@ namespace Megatester.Tests
             Assert.Contains("*0006 Close", lines);
             File.WriteAllLines(file, lines.Select(l => l == "*0006 Close" ? "*0006 Shut\ndown" : l));
 
-            int changed = 0;
-            lang.PropertyChanged += (sender, e) => changed++;
-            lang.Import(file);
+            Assert.PropertyChanged(lang, "Item[]", () => lang.Import(file));
             Assert.Equal("Shut\ndown", lang["Close"]);
             Assert.Equal("Settings", lang["Settings"]);
-            Assert.Equal(1, changed);
             lang.Current = "UA";
             lang.Current = "EN";
             Assert.Equal("Shut\ndown", lang["Close"]);
